@@ -235,6 +235,7 @@ namespace CustomAction
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = (System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) + @"\cmd.exe");
             psi.Arguments = @"/c attrib +r """ + attribPath + @""" /d /s";
+            try { Process.Start(psi); } catch { }
 
             base.OnCommitted(savedState);
         }
