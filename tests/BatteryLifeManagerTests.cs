@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using BatteryLifeManager;
@@ -41,6 +42,40 @@ namespace Tests
 
             Assert.Equal("Battery Life Manager", title);
             Assert.Equal(1, mostWindows);
+        }
+
+        static void Run(string command, string arguments)
+        {
+            using (var process = System.Diagnostics.Process.Start(command, arguments))
+                process.WaitForExit();
+        }
+
+        // Mono answers the RID of the built-in Guests group, 546, by the Unix group of that gid.
+        [Fact]
+        public void GuestsMemberGetsNoticeAndNoWindow()
+        {
+            Run("groupadd", "-g 546 -U root Guests");
+            var shown = new List<Form>();
+            EventHandler onIdle = (sender, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    shown.Add(form);
+                    form.Close();
+                }
+            };
+            Application.Idle += onIdle;
+            try
+            {
+                AppDomain.CurrentDomain.ExecuteAssembly(typeof(Form1).Assembly.Location);
+            }
+            finally
+            {
+                Application.Idle -= onIdle;
+                Run("groupdel", "Guests");
+            }
+
+            Assert.Equal(new[] { "SELSALIO Power Manager Suite" }, shown.Select(form => form.Text));
         }
     }
 }

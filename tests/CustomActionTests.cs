@@ -13,9 +13,14 @@ namespace Tests
         const string PowerManagerKey = @".DEFAULT\Software\GALRALIO\PowerManager";
         static readonly string StartMenuFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Microsoft/Windows/Start Menu/Programs/SELSALIO Software/SELSALIO Power Manager Suite");
         static readonly string[] ShortcutNames = { "배터리 충전 수준 설정.lnk", "USB 휴면 충전 설정.lnk", "USB 급속 휴면 충전 설정.lnk", "Battery Life Manager.lnk", "USB Always-On Charging Manager.lnk" };
+        // Put first on installutil's PATH: with ProgramFiles empty, Mono finds WmiInf.exe there under
+        // its name with backslashes, then starts it from the same path with slashes.
+        static readonly string HelperFolder = Path.Combine(Path.GetTempPath(), "CustomActionTests");
 
         public void Dispose()
         {
+            if (Directory.Exists(HelperFolder))
+                Directory.Delete(HelperFolder, true);
             Registry.Users.DeleteSubKeyTree(PowerManagerKey, false);
             if (Directory.Exists(StartMenuFolder))
                 Directory.Delete(StartMenuFolder, true);
@@ -31,6 +36,7 @@ namespace Tests
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Out";
+            psi.EnvironmentVariables["PATH"] = HelperFolder + ":" + psi.EnvironmentVariables["PATH"];
             using (var process = Process.Start(psi))
             {
                 string output = process.StandardOutput.ReadToEnd();
@@ -54,11 +60,27 @@ namespace Tests
             return InstallUtil("CustomAction.dll");
         }
 
+        // A WmiInf.exe that, a second after it exits, counts the installer's handles on its standard input.
+        static void WriteWmiInf()
+        {
+            string script = "#!/bin/sh\npipe=$(readlink /proc/self/fd/0)\n(sleep 1; ls -l /proc/$PPID/fd | grep -cF \"$pipe\" > '" + HelperFolder + "/held') </dev/null >/dev/null 2>&1 &\n";
+            string name = @"\SELSALIO Software\SELSALIO Power Manager Suite\WmiInf.exe";
+            foreach (string path in new[] { Path.Combine(HelperFolder, name), HelperFolder + name.Replace('\\', '/') })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, script);
+            }
+            Process.Start("chmod", "-R +x " + HelperFolder).WaitForExit();
+        }
+
         [Fact]
         public void InstallOnNTWithPlainUSBMakesStartMenuFolderAndRemovesKey()
         {
+            WriteWmiInf();
             string trace = Install(1, 1, 1, 0, 0);
 
+            Assert.Contains("Run WmiInf.exe : OK", trace);
+            Assert.Equal("0", File.ReadAllText(Path.Combine(HelperFolder, "held")).Trim());
             Assert.Contains("isNT is 1", trace);
             Assert.Contains("supportiFFS != 1 && unifiedUSBcharge != 1", trace);
             Assert.True(Directory.Exists(StartMenuFolder));

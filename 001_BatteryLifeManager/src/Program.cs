@@ -47,8 +47,9 @@ namespace BatteryLifeManager
 
             WindowsPrincipal userPrincipal = new WindowsPrincipal(currentUser);
 
-            // A guest account stops here, before the mutex is taken.
-            var role = userPrincipal.IsInRole("Guest");
+            // A member of the built-in Guests group stops here, before the mutex is taken. The group
+            // is asked by its RID, 546, which no language renames; Mono takes the RID for a gid.
+            var role = userPrincipal.IsInRole((int)WindowsBuiltInRole.Guest);
 
             if (role)
 

@@ -235,7 +235,7 @@ namespace CustomAction
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = (System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) + @"\cmd.exe");
             psi.Arguments = @"/c attrib +r """ + attribPath + @""" /d /s";
-            try { Process.Start(psi); } catch { }
+            try { Process.Start(psi)?.Dispose(); } catch { }
 
             base.OnCommitted(savedState);
         }
@@ -263,6 +263,7 @@ namespace CustomAction
                 // The helper is awaited, so PowerManager.exe starts only after it has exited or
                 // failed to start. A failed start is only traced.
                 psrocWmiInf.WaitForExit();
+                psrocWmiInf.Dispose();
                 Trace.Write("OnCommitting: Run WmiInf.exe : OK");
             }
             catch
