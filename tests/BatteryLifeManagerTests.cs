@@ -44,7 +44,7 @@ namespace Tests
             Assert.Equal(1, mostWindows);
         }
 
-        static void Run(string command, string arguments)
+        internal static void Run(string command, string arguments)
         {
             using (var process = System.Diagnostics.Process.Start(command, arguments))
                 process.WaitForExit();

@@ -70,7 +70,7 @@ namespace Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, script);
             }
-            Process.Start("chmod", "-R +x " + HelperFolder).WaitForExit();
+            BatteryLifeManagerTests.Run("chmod", "-R +x " + HelperFolder);
         }
 
         [Fact]
