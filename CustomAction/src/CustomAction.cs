@@ -34,11 +34,11 @@ namespace CustomAction
             object o = Activator.CreateInstance(t);
 
             IWshRuntimeLibrary.WshShell shell = (IWshRuntimeLibrary.WshShell)o;
-            IWshRuntimeLibrary.IWshShortcut shorts = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(linkfilepath);
+            IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(linkfilepath);
 
-            shorts.TargetPath = targetfilepath;
-            shorts.Description = lnkDescription;
-            shorts.Save();
+            shortcut.TargetPath = targetfilepath;
+            shortcut.Description = lnkDescription;
+            shortcut.Save();
         }
 
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand)]
@@ -119,7 +119,7 @@ namespace CustomAction
                 Int32 rtnSUPPORT_BAT = 1;
                 Int32 rtnSUPPORT_USB = 1;
                 Int32 isntOS = 1;
-                Int32 supporti = 0;
+                Int32 supportiFFS = 0;
                 Int32 unified = 1;
                 string registryPath = @"HKEY_USERS\.DEFAULT\Software\GALRALIO\PowerManager";
                 // This handle is not used by the reads below.
@@ -129,13 +129,13 @@ namespace CustomAction
                     rtnSUPPORT_BAT = (Int32)Registry.GetValue(registryPath, "SupportBat", -1);
                     rtnSUPPORT_USB = (Int32)Registry.GetValue(registryPath, "SupportUSB", -1);
                     isntOS = (Int32)Registry.GetValue(registryPath, "isNT", -1);
-                    supporti = (Int32)Registry.GetValue(registryPath, "supportiFFS", -1);
+                    supportiFFS = (Int32)Registry.GetValue(registryPath, "supportiFFS", -1);
                     unified = (Int32)Registry.GetValue(registryPath, "unifiedUSBcharge", -1);
                     Trace.Write("-_-_-_-_-_-_-_-_-_-_-_-_-_-");
                     Trace.Write(rtnSUPPORT_BAT.ToString());
                     Trace.Write(rtnSUPPORT_USB.ToString());
                     Trace.Write(isntOS.ToString());
-                    Trace.Write(supporti.ToString());
+                    Trace.Write(supportiFFS.ToString());
                     Trace.Write(unified.ToString());
                     Trace.Write("-_-_-_-_-_-_-_-_-_-_-_-_-_-");
                  }
@@ -157,7 +157,7 @@ namespace CustomAction
                 {
                     BatteryLifeShellPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\Microsoft\Windows\Start Menu\Programs\SELSALIO Software\SELSALIO Power Manager Suite\배터리 충전 수준 설정.lnk";
 
-                    if (supporti == 1 || unified == 1)
+                    if (supportiFFS == 1 || unified == 1)
                     {
                         Trace.Write("supportiFFS == 1 || unifiedUSBcharge == 1");
                         USBChargerShellPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\Microsoft\Windows\Start Menu\Programs\SELSALIO Software\SELSALIO Power Manager Suite\USB 급속 휴면 충전 설정.lnk";
@@ -181,7 +181,7 @@ namespace CustomAction
                 if (isntOS == 1)
                 {
                     Trace.Write("isNT is 1");
-                    if (supporti == 1 || unified == 1)
+                    if (supportiFFS == 1 || unified == 1)
                     {
                         Trace.Write("supportiFFS == 1 || unifiedUSBcharge == 1");
                         USBChargerTargetPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\SELSALIO Software\SELSALIO Power Manager Suite\USBchargerFast.exe";
@@ -204,7 +204,7 @@ namespace CustomAction
                 {
                     Trace.Write("isNT is NOT 1");
                     Trace.Write(isntOS.ToString());
-                    if (supporti == 1 || unified == 1)
+                    if (supportiFFS == 1 || unified == 1)
                     {
                         Trace.Write("supportiFFS == 1 || unifiedUSBcharge == 1");
                         USBChargerTargetPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles) + @"\SELSALIO Software\SELSALIO Power Manager Suite\USBchargerFastAIO.exe";
@@ -256,14 +256,14 @@ namespace CustomAction
             // effect.
             psWmiInf.UseShellExecute = false;
 
-            Process psrocWmiInf;
+            Process procWmiInf;
             try
             {
-                psrocWmiInf = Process.Start(psWmiInf);
+                procWmiInf = Process.Start(psWmiInf);
                 // The helper is awaited, so PowerManager.exe starts only after it has exited or
                 // failed to start. A failed start is only traced.
-                psrocWmiInf.WaitForExit();
-                psrocWmiInf.Dispose();
+                procWmiInf.WaitForExit();
+                procWmiInf.Dispose();
                 Trace.Write("OnCommitting: Run WmiInf.exe : OK");
             }
             catch
