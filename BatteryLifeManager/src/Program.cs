@@ -49,9 +49,7 @@ namespace BatteryLifeManager
 
             // A member of the built-in Guests group stops here, before the mutex is taken. The group
             // is asked by its RID, 546, which no language renames; Mono takes the RID for a gid.
-            var role = userPrincipal.IsInRole((int)WindowsBuiltInRole.Guest);
-
-            if (role)
+            if (userPrincipal.IsInRole((int)WindowsBuiltInRole.Guest))
 
             {
 

@@ -31,9 +31,7 @@ namespace CustomAction
             // cast to the interop interfaces.
             Type t = Type.GetTypeFromProgID("WScript.Shell");
             // Call a member method that initializes an instance of the type.
-            object o = Activator.CreateInstance(t);
-
-            IWshRuntimeLibrary.WshShell shell = (IWshRuntimeLibrary.WshShell)o;
+            IWshRuntimeLibrary.WshShell shell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(t);
             IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(linkfilepath);
 
             shortcut.TargetPath = targetfilepath;
